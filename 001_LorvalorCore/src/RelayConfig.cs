@@ -1,0 +1,23 @@
+namespace Lorvalor.Core;
+
+/// <summary>Where the relay listens, and with what key.</summary>
+public sealed record RelayConfig(Uri Url, string ApiKey)
+{
+    public string ApiKey { get; init; } = ApiKey;
+
+    /// <summary>
+    /// For Supabase, from its project URL and "publishable" key (what the
+    /// dashboard shows; "anon" in older ones).
+    /// </summary>
+    /// <remarks>
+    /// An http project URL gives a ws endpoint; anything else gives wss.
+    /// </remarks>
+    public static RelayConfig Supabase(Uri projectUrl, string anonKey) =>
+        new(new UriBuilder(projectUrl)
+            {
+                Scheme = projectUrl.Scheme == "http" ? "ws" : "wss",
+                Path   = "/realtime/v1/websocket",
+                Port   = -1,
+            }.Uri,
+            anonKey);
+}
