@@ -80,7 +80,7 @@ public sealed class AgentCore : IDisposable
             // parameters go only in the keyframes; a list sent later would
             // race the picture it describes.
             if (_active is RtcPhoneSession live) live.SetFormat(format);
-            else SendVideo(FrameKind.Parameters, format.Encode(), true);
+            else SendVideo(FrameKind.VideoFormat, format.Encode(), true);
         });
         _streamer.FrameReady += frame =>
         {
@@ -92,7 +92,7 @@ public sealed class AgentCore : IDisposable
             _queue.Post(() =>
             {
                 if (_active is RtcPhoneSession live) live.SendFrame(frame, posted);
-                else SendVideo(FrameKind.Video, frame.Encode(), frame.IsKeyframe);
+                else SendVideo(FrameKind.VideoFrame, frame.Encode(), frame.IsKeyframe);
             });
         };
         _streamer.AudioReady += packet => _queue.Post(() =>
@@ -484,19 +484,19 @@ public sealed class AgentCore : IDisposable
         // Versions below 2 are refused before anything else is checked.
         if (hello.Version < 2)
         {
-            link.Reject(Rejection.ProtocolMismatch);
+            link.Reject(Rejection.VersionMismatch);
             return;
         }
         if (!_platform.HasPermissions)
         {
-            link.Reject(Rejection.NotReady); // no capture permission: nothing to show
+            link.Reject(Rejection.PermissionsMissing); // no capture permission: nothing to show
             return;
         }
         // The device id in the hello must match the one the transport verified. Otherwise a known
         // phone's id could be claimed.
         if (link.VerifiedId is not { } deviceId || hello.DeviceId != deviceId)
         {
-            link.Reject(Rejection.BadIdentity);
+            link.Reject(Rejection.PinRequired);
             return;
         }
 
@@ -505,11 +505,11 @@ public sealed class AgentCore : IDisposable
         {
             // Only a LAN session that shows a code and has its peer key can pair a new device.
             // Untrusted devices arriving over the internet are rejected.
-            if (link is not LanSession { PairingCode: { } code, PeerKey: { } lanKey } lan) { link.Reject(Rejection.BadIdentity); return; }
-            if (hello.Pin is null) { link.Reject(Rejection.BadIdentity); return; }
+            if (link is not LanSession { PairingCode: { } code, PeerKey: { } lanKey } lan) { link.Reject(Rejection.PinRequired); return; }
+            if (hello.Pin is null) { link.Reject(Rejection.PinRequired); return; }
             if (!string.Equals(hello.Pin, code, StringComparison.Ordinal))
             {
-                link.Reject(Rejection.BadPin);
+                link.Reject(Rejection.WrongPin);
                 return;
             }
             // The first hello with the right PIN only raises an approval request and parks the
@@ -591,9 +591,9 @@ public sealed class AgentCore : IDisposable
                         _platform.ComputerName, shared.Width, shared.Height,
                         shared.VideoWidth, shared.VideoHeight, Identity.PublicKey,
                         shared.All, shared.Id,
-                        version: 2,
-                        agentVersion: _platform.AgentVersion,
-                        platform: _platform.PlatformName)));
+                        ProtocolVersion: 2,
+                        AgentVersion: _platform.AgentVersion,
+                        Platform: _platform.PlatformName)));
                     _streamer.RequestKeyframe();
                     done?.Invoke();
                 });
@@ -612,7 +612,7 @@ public sealed class AgentCore : IDisposable
                         _trust.Forget(newlyPaired);
                         PublishDevices();
                     }
-                    link.Reject(Rejection.NotReady);
+                    link.Reject(Rejection.PermissionsMissing);
                 });
             }
         });

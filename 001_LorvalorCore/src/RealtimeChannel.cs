@@ -65,6 +65,60 @@ public sealed partial class RealtimeChannel : IRelayChannel, IDisposable
         _ = Task.Run(RunAsync);
     }
 
+    /// <summary>
+    /// Connects, joins and listens until disposed. A dropped socket is tried again after a delay
+    /// that doubles while connections fail and starts over after one that was joined, so an
+    /// unreachable relay costs a quiet retry now and then.
+    /// </summary>
+    private async Task RunAsync()
+    {
+        var delay = MinRetry;
+        while (!_stop.IsCancellationRequested)
+        {
+            var joined = false;
+            using var socket = new ClientWebSocket();
+            try
+            {
+                await socket.ConnectAsync(Endpoint, _stop.Token);
+                _socket = socket;
+                using var beating = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+                var heartbeat = HeartbeatAsync(beating.Token);
+                await JoinAsync();
+                try { joined = await ReceiveAsync(socket); }
+                finally { beating.Cancel(); await heartbeat; }
+            }
+            catch (Exception) when (!_stop.IsCancellationRequested)
+            {
+                // Unreachable, refused or dropped: the loop below tries again.
+            }
+            catch (OperationCanceledException) { }
+            SetJoined(false);
+            if (joined)
+            {
+                _log.Info("relay: connection dropped, reconnecting");
+                delay = MinRetry;
+            }
+            try { await Task.Delay(delay, _stop.Token); }
+            catch (OperationCanceledException) { break; }
+            if (!joined) delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, MaxRetry.Ticks));
+        }
+    }
+
+    private static readonly TimeSpan MinRetry = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan MaxRetry = TimeSpan.FromMinutes(1);
+
+    /// <summary>Realtime takes the key and the Phoenix serializer version on the query string.</summary>
+    private Uri Endpoint
+    {
+        get
+        {
+            var url = new UriBuilder(_config.Url);
+            var query = $"apikey={Uri.EscapeDataString(_config.ApiKey)}&vsn=1.0.0";
+            url.Query = url.Query.Length > 1 ? url.Query[1..] + "&" + query : query;
+            return url.Uri;
+        }
+    }
+
     /// <summary>Sends the envelope, or keeps it until the topic is joined.</summary>
     public void Send(byte[] envelopeJson)
     {

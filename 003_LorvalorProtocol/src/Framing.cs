@@ -37,11 +37,11 @@ public static class Framing
 	public static byte[] Frame(Control control) => Frame(FrameKind.Control, control.ToJson());
 
 	/// <summary>
-	/// Assumes FrameKind values run contiguously from Control to LogReply; the parser refuses any
-	/// kind outside that range.
+	/// Assumes FrameKind values run contiguously from Control to Audio, the last member; the
+	/// parser refuses any kind outside that range.
 	/// </summary>
 	public static bool IsKnown(byte kind) => kind >= (byte)FrameKind.Control
-		&& kind <= (byte)FrameKind.LogReply;
+		&& kind <= (byte)FrameKind.Audio;
 }
 
 /// <summary>
