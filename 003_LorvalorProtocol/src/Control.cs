@@ -34,7 +34,7 @@ public abstract record Control
 
     public sealed record Audio(bool On) : Control;
 
-    public sealed record ListDirectory(string Path) : Control;
+    public sealed record ListDirectory(string? Path) : Control;
 
     public sealed record FetchFile(uint Id, string Path) : Control;
 
