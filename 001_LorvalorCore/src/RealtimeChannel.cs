@@ -92,6 +92,9 @@ public sealed partial class RealtimeChannel : IRelayChannel, IDisposable
                 // Unreachable, refused or dropped: the loop below tries again.
             }
             catch (OperationCanceledException) { }
+            // A socket that drops mid-receive throws instead of returning, so whether it was
+            // joined is read from the channel's state as well.
+            lock (_gate) joined |= _joined;
             SetJoined(false);
             if (joined)
             {

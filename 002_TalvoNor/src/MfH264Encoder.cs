@@ -541,6 +541,17 @@ internal sealed partial class ICodecApi : IDisposable
     public bool TrySet(Guid property, bool value) => Set(property, new Variant { Type = (ushort)VarEnum.VT_BOOL, Bool = value ? (short)-1 : (short)0 });
 
     /// <summary>
+    /// ICodecAPI::SetValue. It is slot 9: IUnknown's three, then IsSupported, IsModifiable,
+    /// GetParameterRange, GetParameterValues, GetDefaultValue and GetValue. A refusal is false.
+    /// </summary>
+    private unsafe bool Set(Guid property, Variant value)
+    {
+        if (_pointer == 0) return false;
+        var setValue = (delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(void***)_pointer)[9];
+        return setValue(_pointer, &property, &value) >= 0;
+    }
+
+    /// <summary>
     /// VARIANT on the platform ABI is 24 bytes with an eight-byte aligned union:
     /// the type, six reserved bytes, then the member at offset eight.
     /// </summary>

@@ -54,11 +54,11 @@ internal partial class PanelWindow : Window
         DisconnectButton.Click += (_, _) => _agent.Disconnect();
         ApproveButton.Click += (_, _) => _agent.ApprovePairing();
         RejectButton.Click += (_, _) => _agent.RejectPairing();
-        // The "Açık" button stands for RemoteAccess.Standby and "Beklemede" for WhileInUse.
-        // Refresh and InternetState use the same pairing, so any change here has to be made in all
-        // three places.
-        ModeOn.Checked += (_, _) => ChangeMode(RemoteAccess.Standby);
-        ModeStandby.Checked += (_, _) => ChangeMode(RemoteAccess.WhileInUse);
+        // The "Açık" button stands for RemoteAccess.On and "Beklemede" for Standby.
+        // Refresh, InternetState and RefreshHistory use the same pairing, so any change here has to
+        // be made in all four places.
+        ModeOn.Checked += (_, _) => ChangeMode(RemoteAccess.On);
+        ModeStandby.Checked += (_, _) => ChangeMode(RemoteAccess.Standby);
         ModeOff.Checked += (_, _) => ChangeMode(RemoteAccess.Off);
         HistoryButton.Click += (_, _) => { _showHistory = !_showHistory; Refresh(); };
         RemoveAllButton.Click += (_, _) => { _confirmForgetAll = true; Refresh(); };
@@ -301,8 +301,8 @@ internal partial class PanelWindow : Window
         // Setting IsChecked raises Checked, which would call ChangeMode. This flag makes those
         // calls return without acting.
         _syncing = true;
-        ModeOn.IsChecked = _mode == RemoteAccess.Standby;
-        ModeStandby.IsChecked = _mode == RemoteAccess.WhileInUse;
+        ModeOn.IsChecked = _mode == RemoteAccess.On;
+        ModeStandby.IsChecked = _mode == RemoteAccess.Standby;
         ModeOff.IsChecked = _mode == RemoteAccess.Off;
         _syncing = false;
 
@@ -326,10 +326,10 @@ internal partial class PanelWindow : Window
     {
         switch (_mode)
         {
-            case RemoteAccess.Standby:
+            case RemoteAccess.On:
                 if (!_relayOnline) return ("Idle", "İnternete bağlanıyor…");
                 return ("Good", "Eşleşmiş telefonların bu bilgisayara her yerden ulaşır.");
-            case RemoteAccess.WhileInUse:
+            case RemoteAccess.Standby:
                 // An unlock that has run out falls through to the general text. DateTimeOffset
                 // compares instants, so a local offset on until does not matter.
                 if (_unlockedUntil is { } until && until > DateTimeOffset.UtcNow)
@@ -347,9 +347,9 @@ internal partial class PanelWindow : Window
     {
         // Not shown while access is open to every paired phone.
         var events = _settings.RemoteEvents;
-        // The history row is hidden in Standby and whenever there are no entries. The button below
+        // The history row is hidden in On and whenever there are no entries. The button below
         // only appears once there is more than one entry to expand.
-        HistoryRow.Visibility = _mode == RemoteAccess.Standby || events.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        HistoryRow.Visibility = _mode == RemoteAccess.On || events.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         HistoryButton.Visibility = events.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         HistoryButton.Content = _showHistory ? "Gizle" : "Geçmiş";
         HistoryLines.Children.Clear();
