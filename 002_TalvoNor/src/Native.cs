@@ -143,6 +143,11 @@ internal static class Native
 
 	// --- DPI and windows ---
 
+	public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+
+	[DllImport("dwmapi.dll", ExactSpelling = true)]
+	public static extern int DwmSetWindowAttribute(IntPtr hwnd, int dwAttribute, ref int pvAttribute, int cbAttribute);
+
 	/// <summary>dpiType 0 is MDT_EFFECTIVE_DPI, the DPI the user's scale setting gives.</summary>
 	[DllImport("shcore.dll", ExactSpelling = true)]
 	public static extern int GetDpiForMonitor(IntPtr hmonitor, int dpiType, out uint dpiX, out uint dpiY);

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -17,7 +16,6 @@ namespace TalvoNor.Ui;
 internal static class UiTheme
 {
 	private const string PersonalizeKey = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
-	private const int DwmwaUseImmersiveDarkMode = 20;
 
 	private sealed record Palette(
 		string Background, string Surface, string Hover, string Text, string Secondary,
@@ -86,7 +84,7 @@ internal static class UiTheme
 		window.Background = Paint((SystemIsDark() ? Dark : Light).Background);
 		int on = dark || SystemIsDark() ? 1 : 0;
 		// Windows before 10 20H1 does not know the attribute and says so; the title bar stays light.
-		_ = DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, DwmwaUseImmersiveDarkMode, ref on, sizeof(int));
+		_ = Native.DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, sizeof(int));
 	}
 
 	/// <summary>AppsUseLightTheme is 0 for dark; a missing value is Windows's default, light.</summary>
@@ -141,7 +139,4 @@ internal static class UiTheme
 		image.Freeze();
 		return image;
 	}
-
-	[DllImport("dwmapi.dll")]
-	private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 }
