@@ -6,13 +6,16 @@ using System.Text;
 
 namespace SIPSorcery.Net;
 
-public sealed class RTCPeerConnection(RTCConfiguration configuration)
+public sealed class RTCPeerConnection
 {
     private readonly List<MediaStreamTrack> _tracks = [];
     private RTCSessionDescriptionInit? _remote;
 
-    public RTCConfiguration Configuration { get; } = configuration;
-    public RTCSessionDescriptionInit? localDescription { get; private set; }
+    /// <summary>The ICE servers and policies have nothing to steer without ICE.</summary>
+    public RTCPeerConnection(RTCConfiguration configuration)
+    {
+    }
+
     public List<VideoStream> VideoStreamList { get; } = [];
     public List<AudioStream> AudioStreamList { get; } = [];
 
@@ -72,7 +75,9 @@ public sealed class RTCPeerConnection(RTCConfiguration configuration)
         && !line.StartsWith("a=extmap:", StringComparison.Ordinal)
         && line is not ("a=sendrecv" or "a=recvonly" or "a=sendonly" or "a=inactive");
 
-    public void setLocalDescription(RTCSessionDescriptionInit description) => localDescription = description;
+    public void setLocalDescription(RTCSessionDescriptionInit description)
+    {
+    }
 
     public void addIceCandidate(RTCIceCandidateInit candidate)
     {

@@ -54,7 +54,6 @@ internal sealed class FakeStreamer : IScreenStreamer
     public void RaiseFormat(VideoFormat format) => FormatReady?.Invoke(format);
     public void RaiseFrame(VideoFrame frame) => FrameReady?.Invoke(frame);
     public void RaiseAudio(AudioPacket packet) => AudioReady?.Invoke(packet);
-    public void RaiseStopped(string reason) => Stopped?.Invoke(reason);
 }
 
 internal sealed class FakeInput : IInputSink
