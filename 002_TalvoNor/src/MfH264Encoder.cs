@@ -404,7 +404,8 @@ internal sealed class MfH264Encoder : IDisposable
             if (!_providesSamples)
             {
                 ours = MFCreateSample();
-                ours.AddBuffer(MFCreateMemoryBuffer(_outputSize));
+                using var buffer = MFCreateMemoryBuffer(_outputSize);
+                ours.AddBuffer(buffer);
                 data.Sample = ours;
             }
             Result hr;

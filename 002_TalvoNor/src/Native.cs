@@ -81,8 +81,8 @@ internal static class Native
 
 	/// <summary>
 	/// Sends the inputs as one batch, which nothing else can interleave with. False when Windows
-	/// took fewer than all of them (UIPI blocks input to an elevated window); the reason is in
-	/// Marshal.GetLastPInvokeError.
+	/// took fewer than all of them; the reason is in Marshal.GetLastPInvokeError. Input that UIPI
+	/// blocks (an elevated window in front) is dropped silently: neither the count nor the error says so.
 	/// </summary>
 	public static bool Send(INPUT[] inputs) =>
 		inputs.Length == 0 || SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>()) == inputs.Length;

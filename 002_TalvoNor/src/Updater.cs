@@ -33,7 +33,7 @@ internal sealed class Updater(ILog log) : IDisposable
 	/// <summary>The downloaded package, once there is one.</summary>
 	public string? ReadyFile { get; private set; }
 
-	/// <summary>Raised with the version and the package's path; on a pool thread.</summary>
+	/// <summary>Raised with the version and the package's path; it may come on any thread.</summary>
 	public event Action<string, string>? Ready;
 
 	/// <summary>A minute after start, so the agent is up first, then every six hours.</summary>
