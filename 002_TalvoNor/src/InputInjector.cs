@@ -141,8 +141,8 @@ internal sealed class InputInjector(DisplayCatalog displays, ILog log) : IInputS
 	private void Send(params Native.INPUT[] inputs)
 	{
 		if (Native.Send(inputs)) return;
-		// Refused input (the secure desktop) fails every event
-		// while it lasts, so the log gets one line per while with the count since the last.
+		// Refused input (the secure desktop) fails every event while it lasts, so the log gets
+		// one line per while with the count since the last.
 		var error = Marshal.GetLastPInvokeError();
 		_failures++;
 		if (DateTime.UtcNow - _lastLogged < LogEvery) return;
