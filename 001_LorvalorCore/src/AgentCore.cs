@@ -271,6 +271,9 @@ public sealed class AgentCore : IDisposable
 
         if (_remoteAccess == RemoteAccess.Off)
         {
+            // Offers still waiting for their ICE servers are dropped too, so none starts a session
+            // once the relay is gone.
+            _pendingOffers.Clear();
             foreach (var session in _rtcSessions.Values.ToList()) session.Cancel();
             _relay?.Dispose();
             _relay = null;

@@ -65,8 +65,9 @@ public sealed class LanSession : IPhoneLink
     public void Send(FrameKind kind, byte[] payload, Action? done = null)
     {
         // Until the session exists, nothing but handshake frames can be sent, since every other
-        // kind needs sealing.
-        if (_secure is null && kind != FrameKind.Handshake) return;
+        // kind needs sealing. A frame dropped here still runs done, like one the closed outbox
+        // refuses.
+        if (_secure is null && kind != FrameKind.Handshake) { done?.Invoke(); return; }
         // TryWrite fails only once Cancel has completed the writer; done still runs so the backlog
         // counters are released.
         if (!_outbox.Writer.TryWrite((Framing.Frame(kind, payload), kind, done)))

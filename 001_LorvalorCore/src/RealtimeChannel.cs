@@ -195,12 +195,12 @@ public sealed partial class RealtimeChannel : IRelayChannel, IDisposable
                     StringComparison.Ordinal))
                 {
                     List<byte[]> held;
-                    // Taken under the gate, sent outside it.
-                    lock (_gate) { held = [.. _outbox]; _outbox.Clear(); }
-
-                    // Marked joined before the held envelopes go out, so new sends go directly
-                    // instead of into an outbox already drained.
-                    SetJoined(true);
+                    // Taken under the gate, sent outside it. Marked joined under the same gate as
+                    // the drain, so a send after it goes directly instead of into an outbox
+                    // already drained.
+                    bool was;
+                    lock (_gate) { held = [.. _outbox]; _outbox.Clear(); was = _joined; _joined = true; }
+                    if (!was) Joined?.Invoke(true);
                     foreach (var envelope in held)
                         _ = SendBroadcastAsync(envelope);
                     return Outcome.Joined;

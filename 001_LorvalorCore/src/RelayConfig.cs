@@ -10,14 +10,15 @@ public sealed record RelayConfig(Uri Url, string ApiKey)
     /// dashboard shows; "anon" in older ones).
     /// </summary>
     /// <remarks>
-    /// An http project URL gives a ws endpoint; anything else gives wss.
+    /// An http project URL gives a ws endpoint; anything else gives wss. A port the URL names
+    /// stays; the scheme's default is left out.
     /// </remarks>
     public static RelayConfig Supabase(Uri projectUrl, string anonKey) =>
         new(new UriBuilder(projectUrl)
             {
                 Scheme = projectUrl.Scheme == "http" ? "ws" : "wss",
                 Path   = "/realtime/v1/websocket",
-                Port   = -1,
+                Port   = projectUrl.IsDefaultPort ? -1 : projectUrl.Port,
             }.Uri,
             anonKey);
 }

@@ -308,9 +308,9 @@ internal sealed class MfH264Encoder : IDisposable
             if (_events != null)
             {
                 // _needInput counts NeedInput events not yet answered. A forced push can take it
-                // from 0 to -1, and clamping back to 0 keeps the next NeedInput from being used up
-                // by that debt.
-                if (Interlocked.Decrement(ref _needInput) < 0) Volatile.Write(ref _needInput, 0);
+                // from 0 to -1, and adding the one back keeps the next NeedInput from being used up
+                // by that debt, without losing one the event thread counted in between.
+                if (Interlocked.Decrement(ref _needInput) < 0) Interlocked.Increment(ref _needInput);
             }
             else Drain();
             return true;
@@ -479,13 +479,22 @@ internal sealed class MfH264Encoder : IDisposable
     private void Close()
     {
         // _running is cleared before taking the lock so the event loop and Encode stop right away.
-        // The join waits until the lock is released, because the event thread may be blocked on it
-        // inside Drain.
         _running = false;
         lock (_lock)
         {
             try { _transform?.ProcessMessage(TMessageType.NotifyEndOfStream, 0); } catch { }
             try { _transform?.ProcessMessage(TMessageType.CommandFlush, 0); } catch { }
+            // Shutting an async MFT down ends its event queue, so a GetEvent the event thread is
+            // blocked in returns.
+            if (_events != null)
+                try { using var shutdown = ((ComObject)_transform!).QueryInterface<IMFShutdown>(); shutdown.Shutdown(); } catch { }
+        }
+        // The join waits outside the lock, because the event thread may be blocked on it inside
+        // Drain, and before anything is released, so the thread ends before its generator goes.
+        _eventThread?.Join(500);
+        _eventThread = null;
+        lock (_lock)
+        {
             _events?.Dispose();
             _events = null;
             _codec?.Dispose();
@@ -499,11 +508,14 @@ internal sealed class MfH264Encoder : IDisposable
             // A new transform starts with no input requested.
             _needInput = 0;
         }
-        _eventThread?.Join(500);
-        _eventThread = null;
     }
 
-    public void Dispose() => Close();
+    /// <summary>Each encoder's MFStartup is matched here, once its transform is closed.</summary>
+    public void Dispose()
+    {
+        Close();
+        MFShutdown();
+    }
 }
 
 /// <summary>The ICodecVideoEncoderAPI properties, by their documented id.</summary>

@@ -264,10 +264,15 @@ internal sealed class MdnsAdvertiser : IDisposable
 
 	public void Stop()
 	{
-		// There is nothing to undo when registration never succeeded or has already ended.
-		if (!_registered) return;
-		try { Native.DnsServiceDeRegister(ref _request, IntPtr.Zero); } catch { }
-		_registered = false;
+		// There is no registration to undo when it never succeeded or has already ended.
+		if (_registered)
+		{
+			try { Native.DnsServiceDeRegister(ref _request, IntPtr.Zero); } catch { }
+			_registered = false;
+		}
+		// The instance Start built is freed once deregistered, or here too when registration failed.
+		if (_instance != IntPtr.Zero) Native.DnsServiceFreeInstance(_instance);
+		_instance = IntPtr.Zero;
 	}
 
 	public void Dispose() => Stop();

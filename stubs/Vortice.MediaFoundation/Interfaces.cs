@@ -159,6 +159,13 @@ public unsafe class IMFMediaEventGenerator(nint nativePointer) : ComObject(nativ
     }
 }
 
+/// <summary>What an async MFT must expose: Shutdown ends its event queue, so a blocked GetEvent returns.</summary>
+[Guid("97ec2ea4-0e42-4937-97ac-9d6d328824e1")]
+public unsafe class IMFShutdown(nint nativePointer) : ComObject(nativePointer)
+{
+    public void Shutdown() => Check(((delegate* unmanaged[Stdcall]<nint, int>)Slot(this, 3))(NativePointer));
+}
+
 /// <summary>Only held and released: ProcessOutput may hand back events the encoder drops.</summary>
 [Guid("5bc8a76b-869a-46a3-9b03-fa218a66aebe")]
 public class IMFCollection(nint nativePointer) : ComObject(nativePointer);

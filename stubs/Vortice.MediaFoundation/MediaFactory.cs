@@ -1,7 +1,7 @@
 // Working replacement for the Vortice.MediaFoundation package (not served here): the Media Foundation
 // free functions TalvoNor's MfH264Encoder imports with `using static MediaFactory`. Written from that
 // caller and the Windows SDK's mfapi.h; each wraps the mfplat.dll export and throws SharpGenException
-// on a failed HRESULT, except MFStartup, whose Result the caller checks.
+// on a failed HRESULT, except MFStartup and MFShutdown, whose Result the caller may check.
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using static Vortice.MediaFoundation.Com;
@@ -16,6 +16,9 @@ public static unsafe class MediaFactory
 
     /// <summary>Lite (MFSTARTUP_LITE) skips the socket library, which an encoder never needs.</summary>
     public static Result MFStartup(bool useLightVersion) => MFStartupNative(Version, useLightVersion ? 1u : 0u);
+
+    /// <summary>Matches one MFStartup; the platform shuts down with the last.</summary>
+    public static Result MFShutdown() => MFShutdownNative();
 
     public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager()
     {
@@ -71,6 +74,9 @@ public static unsafe class MediaFactory
 
     [DllImport(Mfplat, EntryPoint = "MFStartup", ExactSpelling = true)]
     private static extern int MFStartupNative(uint version, uint flags);
+
+    [DllImport(Mfplat, EntryPoint = "MFShutdown", ExactSpelling = true)]
+    private static extern int MFShutdownNative();
 
     [DllImport(Mfplat, EntryPoint = "MFCreateDXGIDeviceManager", ExactSpelling = true)]
     private static extern int MFCreateDXGIDeviceManagerNative(out uint resetToken, out nint manager);

@@ -69,7 +69,9 @@ internal sealed class FakeInput : IInputSink
 internal sealed class TestLog : ILog
 {
     public ConcurrentQueue<string> Lines { get; } = new();
-    public void Info(string message) => Lines.Enqueue(message);
+    /// <summary>Runs on the logging thread, so a test can act at the very point a line is logged.</summary>
+    public Action<string>? Logged { get; set; }
+    public void Info(string message) { Lines.Enqueue(message); Logged?.Invoke(message); }
     public void Error(string message, Exception? error = null) => Lines.Enqueue($"{message}: {error?.Message}");
 }
 

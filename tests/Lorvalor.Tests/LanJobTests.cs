@@ -260,6 +260,27 @@ public sealed class LanJobTests : IDisposable
         Assert.Equal(1, Volatile.Read(ref _streamer.Stops));
     }
 
+    [Fact]
+    public async Task FramesSentBeforeTheHandshakeStillSettle()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var phone = new TcpClient();
+        await phone.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        var log = new TestLog();
+        using var queue = new SerialQueue(log);
+        var session = new LanSession(await listener.AcceptSocketAsync(), Identity.Create(), queue, log);
+        var ended = false;
+        session.Ended += () => ended = true;
+        session.Start();
+
+        // Nothing can be sealed yet, so these are dropped, but their callbacks still run.
+        session.SendFile(new FileFrame.End(1, NotYet));
+        Assert.Equal(0, session.FileBacklog);
+        session.Reject(Rejection.VersionMismatch);
+        await Eventually.True(() => ended, "closed well before the handshake timeout", 3000);
+    }
+
     private static Control.Hello Hello(Phone phone, string? pin = null, int version = 2, string? id = null) =>
         new(new HelloInfo(version, id ?? phone.Id, PhoneName, pin, 1920, phone.Identity.PublicKey));
 

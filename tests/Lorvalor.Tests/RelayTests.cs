@@ -161,6 +161,26 @@ public class RelayTests(RelayFixture fixture)
     }
 
     [Fact]
+    public async Task OffWhileAnOfferWaitsForItsIceServersStartsNoSession()
+    {
+        using var remote = new RemotePhone();
+        await remote.AgentJoined();
+        await remote.Connect();
+
+        // Logged on the core's queue as the offer is taken, before its ICE servers are asked for.
+        remote.Log.Logged = line =>
+        {
+            if (line.StartsWith("internet session")) remote.Agent.SetRemoteAccess(RemoteAccess.Off);
+        };
+        remote.Send(new SignalMessage.Offer(RtcRuleTests.Offer));
+        await Eventually.True(() => remote.Relay.Contains(false), "relay dropped");
+        await Task.Delay(300);
+
+        Assert.DoesNotContain(remote.Log.Lines, l => l.StartsWith("rtc "));
+        Assert.Empty(remote.Heard);
+    }
+
+    [Fact]
     public async Task ForgetFromThePhoneDropsTheDevice()
     {
         using var remote = new RemotePhone();
