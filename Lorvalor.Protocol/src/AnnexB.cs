@@ -37,8 +37,7 @@ public static class AnnexB
             var start = startCodes[idx].After;
             // A unit ends where the next code begins. For example, a four-byte code ending at
             // offset 12 ends the previous unit at 8.
-            var rawEnd = idx + 1 < startCodes.Count ? startCodes[idx + 1].After - startCodes[idx + 1].CodeLen : data.Length;
-            var end = rawEnd;
+            var end = idx + 1 < startCodes.Count ? startCodes[idx + 1].After - startCodes[idx + 1].CodeLen : data.Length;
             while (end > start && data[end - 1] == 0) end--;
             // Units left empty after trimming trailing zeros are skipped, so ToAvcc can always
             // read their first byte.

@@ -294,7 +294,7 @@ public sealed class KeyTranslator
         var shortcut = modifiers & (Modifiers.Control | Modifiers.Option | Modifiers.Command);
 
         // Control-Option-Forward Delete becomes Ctrl+Shift+Escape.
-        if (kvk == 0x75 && shortcut == (Modifiers.Control | Modifiers.Option))
+        if (kvk == Kvk.ForwardDelete && shortcut == (Modifiers.Control | Modifiers.Option))
         {
             // 0x0001 is the Escape scan in ScanCodes.
             target = (0x0001, false);

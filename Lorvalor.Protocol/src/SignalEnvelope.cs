@@ -24,7 +24,7 @@ public sealed record SignalEnvelope(string From, string To, string Session,
     {
         // Rounded to whole seconds so the long cast in Header loses nothing, e.g. 1712.6 s becomes
         // 1713.
-        double sentAt = Math.Round(((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds()) / 1000.0);
+        double sentAt = Math.Round((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds() / 1000.0);
         // Box starts empty because only the header fields are needed as authenticated data before
         // encryption.
         var envelope = new SignalEnvelope(from.Id, Identity.IdFor(peerKey), session, sentAt, Array.Empty<byte>());
@@ -50,7 +50,7 @@ public sealed record SignalEnvelope(string From, string To, string Session,
         if (theirs is null || Identity.IdFor(theirs) != From)
             throw new SignalException("unknown sender");
 
-        double age = ((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds()) / 1000.0 - SentAt;
+        double age = (now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds() / 1000.0 - SentAt;
         // Abs allows clock skew in both directions, up to maxAge seconds.
         if (Math.Abs(age) > maxAge) throw new SignalException("stale");
 
