@@ -58,7 +58,7 @@ public sealed class AgentCore : IDisposable
     public static readonly TimeSpan UnlockDuration = TimeSpan.FromHours(1);
 
     public AgentCore(Identity identity, IPlatform platform, IScreenStreamer streamer,
-        IInputSink input, TrustStore trust, ILog log, int port = 47800,
+        IInputSink input, TrustStore trust, ILog log, int port = LorvalorConst.Port,
         Func<string, IRelayChannel>? relayFactory = null, IceServerProvider? ice = null)
     {
         _relayFactory = relayFactory;
@@ -180,7 +180,7 @@ public sealed class AgentCore : IDisposable
         {
             // Falls back to port 0, which lets the OS choose any free port.
             _listener = Listen(_preferredPort) ?? Listen(0);
-            if (_listener is null) throw new SocketException(10048); // address in use
+            if (_listener is null) throw new SocketException((int)SocketError.AddressAlreadyInUse);
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             _log.Info($"listening on {Port} as {Identity.Id}");
             Report(new AgentStatus.Waiting(Port));
@@ -484,8 +484,8 @@ public sealed class AgentCore : IDisposable
 
     private void Authenticate(HelloInfo hello, IPhoneLink link)
     {
-        // Versions below 2 are refused before anything else is checked.
-        if (hello.Version < 2)
+        // Versions below the minimum are refused before anything else is checked.
+        if (hello.Version < LorvalorConst.MinimumProtocolVersion)
         {
             link.Reject(Rejection.VersionMismatch);
             return;
@@ -594,7 +594,7 @@ public sealed class AgentCore : IDisposable
                         _platform.ComputerName, shared.Width, shared.Height,
                         shared.VideoWidth, shared.VideoHeight, Identity.PublicKey,
                         shared.All, shared.Id,
-                        ProtocolVersion: 2,
+                        ProtocolVersion: LorvalorConst.ProtocolVersion,
                         AgentVersion: _platform.AgentVersion,
                         Platform: _platform.PlatformName)));
                     _streamer.RequestKeyframe();

@@ -124,7 +124,7 @@ public sealed class LanSession : IPhoneLink
     /// </summary>
     public void Reject(Rejection reason) =>
         Send(FrameKind.Control,
-             ((Control)new Control.Rejected(reason)).ToJson(),
+             new Control.Rejected(reason).ToJson(),
              () => _queue.Post(Cancel));
 
     public void Cancel()

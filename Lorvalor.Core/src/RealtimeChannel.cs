@@ -11,7 +11,7 @@ using System.Text.Json.Nodes;
 /// Each side connects to the same topic, and what one sends comes to the other
 /// as a "signal" broadcast.
 /// </summary>
-public sealed partial class RealtimeChannel : IRelayChannel, IDisposable
+public sealed class RealtimeChannel : IRelayChannel, IDisposable
 {
     private RelayConfig _config;
 
@@ -55,7 +55,6 @@ public sealed partial class RealtimeChannel : IRelayChannel, IDisposable
         // The server addresses topics with this prefix. The join and every message carry the
         // prefixed name.
         _topic = $"realtime:{topic}";
-        _joinRef = "";
     }
 
     public void Connect()
