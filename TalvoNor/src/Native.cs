@@ -11,6 +11,7 @@ internal static class Native
 	// --- power (kernel32) ---
 
 	public const uint ES_SYSTEM_REQUIRED = 0x00000001;
+	public const uint ES_DISPLAY_REQUIRED = 0x00000002;
 	/// <summary>Makes the state stay until the same thread changes it, rather than only reset the idle timers once.</summary>
 	public const uint ES_CONTINUOUS = 0x80000000;
 

@@ -11,7 +11,6 @@ using Lorvalor.Core;
 using Lorvalor.Protocol;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
-using Drawing = System.Drawing.Icon;
 
 namespace TalvoNor;
 
@@ -53,7 +52,7 @@ internal sealed class TrayApp : ApplicationContext
 		var ice = new IceServerProvider(new AnonymousAuth(new DpapiSecretStore(), _log), _log);
 		_agent = new AgentCore(
 			identity, _platform, new DxgiScreenStreamer(displays, _log), new InputInjector(displays, _log),
-			new TrustStore(AppPaths.State), _log, 47800,
+			new TrustStore(AppPaths.State), _log, LorvalorConst.Port,
 			topic => new RealtimeChannel(LorvalorCloud.Relay, topic, _log), ice);
 
 		_mdns = new MdnsAdvertiser(_log);
@@ -69,8 +68,8 @@ internal sealed class TrayApp : ApplicationContext
 		// Each wait repeats and has no timeout, so every signal of show or quit fires again. The
 		// callbacks run on the thread pool, which is why they go through OnUi. Both are
 		// unregistered on exit.
-		_signals.Add(ThreadPool.RegisterWaitForSingleObject(show, (_, _) => OnUi(_panel.ShowPanel), null, -1, false));
-		_signals.Add(ThreadPool.RegisterWaitForSingleObject(quit, (_, _) => OnUi(ExitThread), null, -1, false));
+		_signals.Add(ThreadPool.RegisterWaitForSingleObject(show, (_, _) => OnUi(_panel.ShowPanel), null, Timeout.Infinite, false));
+		_signals.Add(ThreadPool.RegisterWaitForSingleObject(quit, (_, _) => OnUi(ExitThread), null, Timeout.Infinite, false));
 
 		var menu = new ContextMenuStrip();
 		menu.Items.Add(_status);
@@ -189,10 +188,10 @@ internal sealed class TrayApp : ApplicationContext
 		_icon.Text = Truncate("Lorvalor — " + _status.Text, 63);
 	}
 
-	private static Drawing AppIcon()
+	private static Icon AppIcon()
 	{
 		// This falls back to the generic icon when the executable has none or cannot be read.
-		try { return Drawing.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application; }
+		try { return Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application; }
 		catch { return SystemIcons.Application; }
 	}
 

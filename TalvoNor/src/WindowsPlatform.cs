@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Lorvalor.Core;
+using Lorvalor.Protocol;
 
 namespace TalvoNor;
 
@@ -16,10 +17,6 @@ namespace TalvoNor;
 /// </summary>
 internal sealed class WindowsPlatform(SynchronizationContext ui, ILog log) : IPlatform
 {
-	private const uint ESSystemRequired = 0x00000001;
-	private const uint ESDisplayRequired = 0x00000002;
-	private const uint MouseEventMove = 0x0001;
-
 	public string ComputerName { get; } = HostName();
 	/// <summary>
 	/// The version has three fields, for example 1.4.2, and "0.1.0" is used only when the assembly
@@ -35,9 +32,9 @@ internal sealed class WindowsPlatform(SynchronizationContext ui, ILog log) : IPl
 	{
 		// Without the continuous flag this resets the idle timers once; it does not keep the
 		// machine awake.
-		_ = Native.SetThreadExecutionState(ESDisplayRequired | ESSystemRequired);
+		_ = Native.SetThreadExecutionState(Native.ES_DISPLAY_REQUIRED | Native.ES_SYSTEM_REQUIRED);
 		// A mouse move of zero is still input, which wakes a screen that has gone dark.
-		Native.Send([Native.Mouse(MouseEventMove, 0, 0, 0)]);
+		Native.Send([Native.Mouse(Native.MOUSEEVENTF_MOVE, 0, 0, 0)]);
 	}
 
 	public void SetClipboard(string text)
@@ -226,12 +223,12 @@ internal sealed class MdnsAdvertiser : IDisposable
 		{
 			// A dot in the name would split the instance into extra labels.
 			var host = Environment.MachineName + ".local";
-			var instance = name.Replace('.', ' ') + "._lorvalor._tcp.local";
+			var instance = name.Replace('.', ' ') + "." + LorvalorConst.ServiceType + ".local";
 			// The last count, 2, must match the length of both the key and value arrays (id and
 			// platform).
 			_instance = Native.DnsServiceConstructInstance(
 				instance, host, nint.Zero, nint.Zero, (ushort)port, 0, 0, 2,
-				["id", "platform"], [agentId, "windows"]);
+				[LorvalorConst.AgentIdKey, LorvalorConst.PlatformKey], [agentId, "windows"]);
 			if (_instance == IntPtr.Zero)
 			{
 				_log.Error("mDNS: could not build the service instance");

@@ -355,7 +355,7 @@ internal partial class PanelWindow : Window
         HistoryLines.Children.Clear();
         // Of up to 30 stored entries, the expanded view shows at most the newest 10.
         foreach (string line in _showHistory ? events.Take(10) : events.Take(1))
-            HistoryLines.Children.Add(new System.Windows.Controls.TextBlock
+            HistoryLines.Children.Add(new TextBlock
             {
                 Text = line, Style = (Style)Resources["Small"],
                 TextTrimming = _showHistory ? TextTrimming.None : TextTrimming.CharacterEllipsis,
@@ -382,15 +382,15 @@ internal partial class PanelWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var icon = new Border { Style = (Style)Resources["IconTileBox"], Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
-        icon.Child = new System.Windows.Controls.TextBlock { Text = "\uE8EA", Style = (Style)Resources["Icon"] };  // Phone
+        icon.Child = new TextBlock { Text = "\uE8EA", Style = (Style)Resources["Icon"] };  // Phone
         row.Children.Add(icon);
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(new System.Windows.Controls.TextBlock
+        text.Children.Add(new TextBlock
         {
             Text = device.Name, FontSize = 13, Foreground = Paint("Text"), TextTrimming = TextTrimming.CharacterEllipsis,
         });
-        text.Children.Add(new System.Windows.Controls.TextBlock
+        text.Children.Add(new TextBlock
         {
             Text = Detail(device), FontSize = 12, Foreground = Paint("Secondary"), TextTrimming = TextTrimming.CharacterEllipsis,
         });
@@ -401,10 +401,10 @@ internal partial class PanelWindow : Window
         // _confirmForget holds a single id, so at most one row is ever in its confirm state.
         if (_confirmForget == device.Id)
         {
-            var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
-            var cancel = new System.Windows.Controls.Button { Content = "Vazgeç", Style = (Style)Resources["StandardButton"] };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            var cancel = new Button { Content = "Vazgeç", Style = (Style)Resources["StandardButton"] };
             cancel.Click += (_, _) => { _confirmForget = null; Refresh(); };
-            var remove = new System.Windows.Controls.Button { Content = "Kaldır", Style = (Style)Resources["DangerButton"], Margin = new Thickness(6, 0, 0, 0) };
+            var remove = new Button { Content = "Kaldır", Style = (Style)Resources["DangerButton"], Margin = new Thickness(6, 0, 0, 0) };
             // _confirmForget is not cleared here. SetDevices clears it once the removed device no
             // longer appears in the list.
             remove.Click += (_, _) => _agent.ForgetDevice(device.Id);
@@ -414,11 +414,11 @@ internal partial class PanelWindow : Window
         }
         else
         {
-            var remove = new System.Windows.Controls.Button { Style = (Style)Resources["SubtleButton"] };
-            remove.Content = new System.Windows.Controls.TextBlock { Text = "\uE74D", Style = (Style)Resources["Icon"], FontSize = 14 };  // Delete
+            var remove = new Button { Style = (Style)Resources["SubtleButton"] };
+            remove.Content = new TextBlock { Text = "\uE74D", Style = (Style)Resources["Icon"], FontSize = 14 };  // Delete
             remove.ToolTip = "Bu telefonu kaldır. Bağlıysa hemen kesilir; geri gelmesi için burada yeniden eşleşmesi gerekir.";
             remove.Width = 32; remove.Height = 32; remove.Padding = new Thickness(0);
-            remove.VerticalAlignment = VerticalAlignment.Center; remove.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            remove.VerticalAlignment = VerticalAlignment.Center; remove.HorizontalAlignment = HorizontalAlignment.Right;
             remove.Click += (_, _) => { _confirmForget = device.Id; Refresh(); };
             action = remove;
         }
