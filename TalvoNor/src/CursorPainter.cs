@@ -198,7 +198,7 @@ internal sealed class CursorPainter : IDisposable
 
                 // AND set keeps the desktop pixel, clear gives opaque black; XOR then inverts the
                 // RGB bits.
-                var color = (uint)(and ? desktop : 0xFF000000);
+                var color = and ? desktop : 0xFF000000;
                 return xor ? color ^ 0x00FFFFFF : color;
             }
 

@@ -23,9 +23,9 @@ internal sealed class MfH264Encoder : IDisposable
     private const int MftEnumFlagSortAndFilter = 64;
     private const int OutputStreamProvidesSamples = 256;
     private const int OutputStreamCanProvideSamples = 512;
-    private const int NeedMoreInput = -1072861838;
-    private const int StreamChange = -1072861855;
-    private const int NotAccepting = -1072875851;
+    private const int NeedMoreInput = unchecked((int)0xC00D6D72);
+    private const int StreamChange = unchecked((int)0xC00D6D61);
+    private const int NotAccepting = unchecked((int)0xC00D36B5);
 
     private readonly ID3D11Device _device;
     private readonly ID3D11DeviceContext _context;
@@ -146,7 +146,7 @@ internal sealed class MfH264Encoder : IDisposable
         {
             // An async MFT refuses to be used until it has been unlocked.
             attributes.Set(TransformAttributeKeys.TransformAsyncUnlock, 1u);
-            _events = ((ComObject)t).QueryInterface<IMFMediaEventGenerator>();
+            _events = t.QueryInterface<IMFMediaEventGenerator>();
         }
 
         if (hardware)
@@ -320,9 +320,9 @@ internal sealed class MfH264Encoder : IDisposable
     private IMFMediaBuffer GpuBuffer(ID3D11Texture2D nv12)
     {
         var buffer = MFCreateDXGISurfaceBuffer(typeof(ID3D11Texture2D).GUID, nv12, 0, false);
-        using var two = ((ComObject)buffer).QueryInterface<IMF2DBuffer>();
+        using var buffer2D = buffer.QueryInterface<IMF2DBuffer>();
         // The sample's length is set to the surface's full contiguous size.
-        buffer.CurrentLength = two.ContiguousLength;
+        buffer.CurrentLength = buffer2D.ContiguousLength;
         return buffer;
     }
 
@@ -408,8 +408,7 @@ internal sealed class MfH264Encoder : IDisposable
                 ours.AddBuffer(buffer);
                 data.Sample = ours;
             }
-            Result hr;
-            hr = t.ProcessOutput(ProcessOutputFlags.None, 1, ref data, out var _);
+            var hr = t.ProcessOutput(ProcessOutputFlags.None, 1, ref data, out _);
             data.Events?.Dispose();
 
             // NeedMoreInput ends the drain normally.
@@ -431,23 +430,23 @@ internal sealed class MfH264Encoder : IDisposable
             var sample = data.Sample;
             try
             {
-            // A null sample goes straight to another ProcessOutput, and the finally block still
-            // runs first.
-            if (sample == null) continue;
-            using (var buffer = sample.ConvertToContiguousBuffer())
-            {
-                buffer.Lock(out var p, out _, out var length);
-                var bytes = new byte[length];
-                Marshal.Copy(p, bytes, 0, length);
-                buffer.Unlock();
-                var key = false;
-                // A missing CleanPoint attribute counts as not a key frame.
-                try { key = sample.GetUInt32(SampleAttributeKeys.CleanPoint) != 0; } catch { }
-                Interlocked.Increment(ref _outputs);
-                // Handlers run on the draining thread while the encoder lock is held, so a slow
-                // handler holds up both Encode and the event loop.
-                Output?.Invoke(bytes, sample.SampleTime, key);
-            }
+                // A null sample goes straight to another ProcessOutput, and the finally block still
+                // runs first.
+                if (sample == null) continue;
+                using (var buffer = sample.ConvertToContiguousBuffer())
+                {
+                    buffer.Lock(out var p, out _, out var length);
+                    var bytes = new byte[length];
+                    Marshal.Copy(p, bytes, 0, length);
+                    buffer.Unlock();
+                    var key = false;
+                    // A missing CleanPoint attribute counts as not a key frame.
+                    try { key = sample.GetUInt32(SampleAttributeKeys.CleanPoint) != 0; } catch { }
+                    Interlocked.Increment(ref _outputs);
+                    // Handlers run on the draining thread while the encoder lock is held, so a slow
+                    // handler holds up both Encode and the event loop.
+                    Output?.Invoke(bytes, sample.SampleTime, key);
+                }
             }
             finally { sample?.Dispose(); if (ours != null && !ReferenceEquals(ours, sample)) ours.Dispose(); }
             // Async mode takes exactly one output per HaveOutput event.
@@ -487,7 +486,7 @@ internal sealed class MfH264Encoder : IDisposable
             // Shutting an async MFT down ends its event queue, so a GetEvent the event thread is
             // blocked in returns.
             if (_events != null)
-                try { using var shutdown = ((ComObject)_transform!).QueryInterface<IMFShutdown>(); shutdown.Shutdown(); } catch { }
+                try { using var shutdown = _transform!.QueryInterface<IMFShutdown>(); shutdown.Shutdown(); } catch { }
         }
         // The join waits outside the lock, because the event thread may be blocked on it inside
         // Drain, and before anything is released, so the thread ends before its generator goes.
@@ -518,7 +517,7 @@ internal sealed class MfH264Encoder : IDisposable
     }
 }
 
-/// <summary>The ICodecVideoEncoderAPI properties, by their documented id.</summary>
+/// <summary>The ICodecAPI properties, by their documented id.</summary>
 internal static class CodecApi
 {
     public static readonly Guid LowLatencyMode = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
@@ -534,7 +533,7 @@ internal static class CodecApi
 /// ICodecAPI, by hand, for the knobs the transform otherwise leaves at its
 /// defaults: rate control, mean/max bitrate, GOP size, latency, key frames.
 /// </summary>
-internal sealed partial class ICodecApi : IDisposable
+internal sealed class ICodecApi : IDisposable
 {
     private static readonly Guid Iid = new("901db4c7-31ce-41a2-85dc-8fa0bf41b8da");
     private nint _pointer;
