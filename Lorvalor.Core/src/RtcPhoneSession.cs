@@ -4,7 +4,6 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using WebRTCSD = SIPSorcery.Net.RTCSessionDescriptionInit;
 
 namespace Lorvalor.Core;
 
@@ -23,7 +22,7 @@ internal sealed class RtcpFeedback
     public List<ushort> Missing { get; } = new();
 
     /// <summary>Transport-CC arrivals: sequence number and relative time in seconds, lost ones have none.</summary>
-    public List<(ushort Sequence, double? ArrivalMs)> Arrivals { get; } = new();
+    public List<(ushort Sequence, double? Arrived)> Arrivals { get; } = new();
 
     public static RtcpFeedback Read(ReadOnlySpan<byte> datagram)
     {
@@ -201,7 +200,7 @@ public sealed partial class RtcPhoneSession : IPhoneLink
 
     public bool IsAuthenticated { get; set; }
 
-    /// <summary>Confirmed identity of this phone peer (<see cref="IPeerLink.VerifiedId"/>).</summary>
+    /// <summary>Confirmed identity of this phone peer (<see cref="IPhoneLink.VerifiedId"/>).</summary>
     public string? VerifiedId => DeviceId;
     public bool WantsEncodedVideo => true;
     public int FileBacklog => (int)(_files?.bufferedAmount ?? 0);
@@ -324,7 +323,7 @@ public sealed partial class RtcPhoneSession : IPhoneLink
             _peer.addTrack(new MediaStreamTrack(
                 SDPMediaTypesEnum.video, false, new() { choice },
                 MediaStreamStatusEnum.SendOnly, headerExtensions: extensions));
-            var set = _peer.setRemoteDescription(new WebRTCSD { type = RTCSdpType.offer, sdp = offerSdp });
+            var set = _peer.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = offerSdp });
             if (set != SetDescriptionResultEnum.OK)
                 throw new InvalidOperationException($"offer refused: {set}");
 
@@ -575,8 +574,7 @@ public sealed partial class RtcPhoneSession : IPhoneLink
     {
         // Queued rather than sent inline: the caller may be the display
         // thread, and SCTP's send can take a moment.
-        var channel = _control;
-        if (channel?.readyState != RTCDataChannelState.open) return;
+        if (_control?.readyState != RTCDataChannelState.open) return;
         // Add throws once Cancel has completed the queue, and the message is then dropped.
         try { _controlOut.Add(System.Text.Encoding.UTF8.GetString(control.ToJson())); }
         catch (InvalidOperationException) { }
